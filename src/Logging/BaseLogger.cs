@@ -21,7 +21,7 @@ namespace AlreTro.Logging
         protected void WriteToStdout(string message, params object[] values)
         {
             if (!LinkerOptions.Silent)
-                IL2CPP.Common.ConsoleOutput.Info.WriteLine(FormatIfNeeded(message, values));
+                Unity.IL2CPP.Common.ConsoleOutput.Info.WriteLine(FormatIfNeeded(message, values));
         }
 
         public abstract void LogMessage(MessageImportance importance, string message, params object[] values);

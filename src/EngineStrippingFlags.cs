@@ -1,0 +1,8 @@
+namespace AlreTro
+{
+    public enum EngineStrippingFlags
+    {
+        EnableAnalytics,
+        EnablePerformanceReporting
+    }
+}

@@ -1,0 +1,7 @@
+namespace AlreTro
+{
+    public enum Feature
+    {
+        All
+    }
+}
