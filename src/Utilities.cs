@@ -202,7 +202,7 @@ namespace AlreTro
 
 		/// <summary>
 		/// Yields the type first, then each base type in order up to the root. An unresolvable base
-		/// type throws, so a partial chain is never returned silently.
+		/// type throws, naming that base type, so a partial chain is never returned silently.
 		/// </summary>
 		static IEnumerable<TypeDefinition> HierarchyChainFor(UnityLinkContext context, TypeDefinition typeDefinition)
 		{
@@ -214,7 +214,7 @@ namespace AlreTro
 				{
 					var baseTypeDefinition = typeDefinition.BaseType.Resolve();
 					if (baseTypeDefinition == null)
-						throw new StrippingResolutionException(typeDefinition, context);
+						throw new StrippingResolutionException(typeDefinition.BaseType, context);
 
 					foreach (var hierarchent in HierarchyChainFor(context, baseTypeDefinition))
 					{

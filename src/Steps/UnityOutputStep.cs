@@ -35,9 +35,8 @@ namespace AlreTro.Steps
 		protected override void DeleteAssembly(AssemblyDefinition assembly, string directory)
 		{
             base.DeleteAssembly(assembly, directory);
-            // The .dll is deleted only for a winmd whose output file is still present after
-            // base.DeleteAssembly runs.
-            if (File.Exists(GetAssemblyFileName(assembly, directory)) && assembly.MainModule.MetadataKind == MetadataKind.WindowsMetadata)
+            // The .dll beside a winmd goes with it; File.Delete ignores a missing file.
+            if (assembly.MainModule.MetadataKind == MetadataKind.WindowsMetadata)
                 File.Delete(Path.ChangeExtension(GetAssemblyFileName(assembly, directory), ".dll"));
 		}
 

@@ -521,9 +521,9 @@ namespace AlreTro.Modification.Extensions
         {
             if (ins.OpCode.Code == Code.Ldc_I8)
             {
-                // The operand of ldc.i8 is a boxed long, so this unboxing cast matches only if the
-                // operand was stored as a ulong.
-                value = (ulong) ins.Operand;
+                // The operand of ldc.i8 is a boxed long, so it is unboxed as a long and then
+                // reinterpreted: -1 reads as 18446744073709551615.
+                value = (ulong) (long) ins.Operand;
                 return true;
             }
 

@@ -86,7 +86,7 @@ namespace AlreTro.Steps.Marking
             if (field.CustomAttributes.Any(IsSerializationAttribute))
                 return true;
             
-            return field.IsPublic;
+            return true;
         }
 
         static bool IsSerializationAttribute(CustomAttribute attribute)

@@ -1,0 +1,42 @@
+using System.IO;
+using Newtonsoft.Json;
+using NiceIO;
+
+namespace AlreTro.EngineStripping
+{
+    /// <summary>
+    /// The engine's description of its modules: which can be stripped and what each depends on.
+    /// </summary>
+    public class ModulesAssetFile
+    {
+        public ModuleAsset[] Modules { get; set; } = new ModuleAsset[0];
+
+        /// <summary>
+        /// Missing lists read as empty ones.
+        /// </summary>
+        public static ModulesAssetFile Load(NPath path)
+        {
+            if (!path.Exists())
+                throw new FileNotFoundException(string.Format("Missing file : {0}", path));
+            var file = JsonConvert.DeserializeObject<ModulesAssetFile>(path.ReadAllText()) ?? new ModulesAssetFile();
+            if (file.Modules == null)
+                file.Modules = new ModuleAsset[0];
+            foreach (var module in file.Modules)
+            {
+                if (module.Dependencies == null)
+                    module.Dependencies = new string[0];
+            }
+            return file;
+        }
+    }
+
+    public class ModuleAsset
+    {
+        /// <summary>
+        /// The short native name, e.g. "Physics" for UnityEngine.PhysicsModule.
+        /// </summary>
+        public string Name { get; set; }
+        public string[] Dependencies { get; set; } = new string[0];
+        public bool Strippable { get; set; }
+    }
+}

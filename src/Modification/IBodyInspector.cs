@@ -1,0 +1,11 @@
+using Mono.Cecil.Cil;
+
+namespace AlreTro.Modification
+{
+	public interface IBodyInspector
+	{
+		MethodBody Body { get; }
+		BodyScan Scan { get; }
+		StackEvaluator StackEvaluator { get; }
+	}
+}

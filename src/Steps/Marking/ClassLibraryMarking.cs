@@ -1,0 +1,9 @@
+namespace AlreTro.Steps.Marking
+{
+    public class ClassLibraryMarking : BaseMarkStepExtension
+    {
+        public ClassLibraryMarking(IMarkStepCallbacks callbacks) : base(callbacks)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace AlreTro.Steps.Marking
+{
+    public class ComMarking : BaseMarkStepExtension
+    {
+        public ComMarking(IMarkStepCallbacks callbacks) : base(callbacks)
+        {
+        }
+    }
+}

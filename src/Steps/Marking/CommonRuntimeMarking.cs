@@ -1,0 +1,9 @@
+namespace AlreTro.Steps.Marking
+{
+    public class CommonRuntimeMarking : BaseMarkStepExtension
+    {
+        public CommonRuntimeMarking(IMarkStepCallbacks callbacks) : base(callbacks)
+        {
+        }
+    }
+}

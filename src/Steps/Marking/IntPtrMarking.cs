@@ -1,0 +1,9 @@
+namespace AlreTro.Steps.Marking
+{
+    public class IntPtrMarking : BaseMarkStepExtension
+    {
+        public IntPtrMarking(IMarkStepCallbacks callbacks) : base(callbacks)
+        {
+        }
+    }
+}

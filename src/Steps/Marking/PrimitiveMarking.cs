@@ -1,0 +1,9 @@
+namespace AlreTro.Steps.Marking
+{
+    public class PrimitiveMarking : BaseMarkStepExtension
+    {
+        public PrimitiveMarking(IMarkStepCallbacks callbacks) : base(callbacks)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace AlreTro.Steps.Marking
+{
+    public class UnresolvedStubMarking : BaseMarkStepExtension
+    {
+        public UnresolvedStubMarking(IMarkStepCallbacks callbacks) : base(callbacks)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace AlreTro.Steps.Marking
+{
+    public class XRSubsystemMarking : BaseMarkStepExtension
+    {
+        public XRSubsystemMarking(IMarkStepCallbacks callbacks) : base(callbacks)
+        {
+        }
+    }
+}

@@ -1,0 +1,37 @@
+using System;
+using Mono.Linker;
+
+namespace AlreTro
+{
+    public class UnityTracer : Tracer
+    {
+        public UnityTracer(LinkContext context) : base(context)
+        {
+        }
+
+        /// <summary>
+        /// Pushes the item; disposing the result pops it (once).
+        /// </summary>
+        public IDisposable PushScoped(object o)
+        {
+            Push(o);
+            return new Scope(this);
+        }
+
+        sealed class Scope : IDisposable
+        {
+            UnityTracer _tracer;
+
+            public Scope(UnityTracer tracer)
+            {
+                _tracer = tracer;
+            }
+
+            public void Dispose()
+            {
+                _tracer?.Pop();
+                _tracer = null;
+            }
+        }
+    }
+}
