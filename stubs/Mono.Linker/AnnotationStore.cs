@@ -28,6 +28,7 @@ namespace Mono.Linker
         readonly HashSet<TypeDefinition> _instantiated = new HashSet<TypeDefinition>();
         readonly HashSet<MethodDefinition> _parsedBodies = new HashSet<MethodDefinition>();
         int _version, _cacheVersion = -1, _changes;
+        bool _skipIndexed;
         List<TypeDefinition> _loadedTypes;
         Dictionary<MethodDefinition, List<OverrideInformation>> _overrides;
         Dictionary<MethodDefinition, List<MethodDefinition>> _bases;
@@ -88,7 +89,19 @@ namespace Mono.Linker
         public IEnumerable<OverrideInformation> GetOverrides(MethodDefinition method)
         {
             BuildIndex();
-            return method != null && _overrides.TryGetValue(method, out var list) ? list.Where(o => o.Override.DeclaringType != null).ToList() : null;
+            if (method == null)
+                return null;
+            if (!_skipIndexed && GetAction(method.DeclaringType?.Module?.Assembly) == AssemblyAction.Skip)
+            {
+                // Overrides of a Skip assembly's method may sit in Skip assemblies too: their
+                // types are indexed the first time such a method is asked about.
+                _skipIndexed = true;
+                foreach (var assembly in Context.GetAssemblies().Where(a => GetAction(a) == AssemblyAction.Skip))
+                    foreach (var module in assembly.Modules)
+                        foreach (var type in AllTypes(module.Types))
+                            IndexType(type);
+            }
+            return _overrides.TryGetValue(method, out var list) ? list.Where(o => o.Override.DeclaringType != null).ToList() : null;
         }
 
         /// <summary>
@@ -122,22 +135,24 @@ namespace Mono.Linker
             if (_cacheVersion == _version)
                 return;
             _cacheVersion = _version;
+            _skipIndexed = false;
             _loadedTypes = new List<TypeDefinition>();
             foreach (var assembly in assemblies.Where(a => GetAction(a) != AssemblyAction.Skip))
                 foreach (var module in assembly.Modules)
-                    AddTypes(module.Types);
+                    _loadedTypes.AddRange(AllTypes(module.Types));
             _overrides = new Dictionary<MethodDefinition, List<OverrideInformation>>();
             _bases = new Dictionary<MethodDefinition, List<MethodDefinition>>();
             foreach (var type in _loadedTypes)
                 IndexType(type);
         }
 
-        void AddTypes(IEnumerable<TypeDefinition> types)
+        static IEnumerable<TypeDefinition> AllTypes(IEnumerable<TypeDefinition> types)
         {
             foreach (var type in types)
             {
-                _loadedTypes.Add(type);
-                AddTypes(type.NestedTypes);
+                yield return type;
+                foreach (var nested in AllTypes(type.NestedTypes))
+                    yield return nested;
             }
         }
 
@@ -192,14 +207,14 @@ namespace Mono.Linker
         {
             if (@base == null || @base == @override)
                 return;
-            if (!_overrides.TryGetValue(@base, out var list))
-                _overrides[@base] = list = new List<OverrideInformation>();
-            if (list.Any(o => o.Override == @override))
-                return;
-            list.Add(new OverrideInformation(@base, @override));
             if (!_bases.TryGetValue(@override, out var bases))
                 _bases[@override] = bases = new List<MethodDefinition>();
+            if (bases.Contains(@base))
+                return;
             bases.Add(@base);
+            if (!_overrides.TryGetValue(@base, out var list))
+                _overrides[@base] = list = new List<OverrideInformation>();
+            list.Add(new OverrideInformation(@base, @override));
         }
 
         /// <summary>

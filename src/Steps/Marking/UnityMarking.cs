@@ -86,7 +86,7 @@ namespace AlreTro.Steps.Marking
             if (field.CustomAttributes.Any(IsSerializationAttribute))
                 return true;
             
-            return true;
+            return field.IsPublic;
         }
 
         static bool IsSerializationAttribute(CustomAttribute attribute)
