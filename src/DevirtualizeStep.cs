@@ -66,8 +66,8 @@ namespace AlreTro
                     var implementation = implementations.Single();
                     // The counter goes up even when the operand already pointed at the
                     // implementation. Only the operand changes; the opcode stays callvirt.
-                    if (instruction.Operand != implementation)
-                        instruction.Operand = implementation;
+                    if (methodDefinition != implementation)
+                        instruction.Operand = method.Module.ImportReference(implementation);
                     _virtualCallsRemoved++;
                 }
             }

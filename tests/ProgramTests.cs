@@ -93,6 +93,8 @@ class Program
         IShape s = new Square();
         s.Area();
         new Animal().Legs();
+        System.Func<int> area = s.Area;
+        area();
     }
 }", exe: true);
             var diagnostics = Path.Combine(_dir, "diagnostics");
@@ -102,9 +104,9 @@ class Program
             using var linked = AssemblyDefinition.ReadAssembly(Path.Combine(Out, "Zoo.exe"));
             var calls = linked.MainModule.GetType("Program").Methods.Single(m => m.Name == "Main").Body.Instructions
                 .Where(i => i.OpCode == OpCodes.Callvirt).Select(i => ((MethodReference)i.Operand).FullName);
-            Assert.Equal(new[] { "System.Int32 Square::Area()", "System.Int32 Animal::Legs()" }, calls);
+            Assert.Equal(new[] { "System.Int32 Square::Area()", "System.Int32 Animal::Legs()", "!0 System.Func`1<System.Int32>::Invoke()" }, calls);
             Assert.True(linked.MainModule.GetType("Animal").Methods.Single(m => m.Name == "Legs").IsFinal);
-            Assert.Equal(new[] { "REPORT:", "finalizedMethods:1", "virtualCallsRemoved:2" },
+            Assert.Equal(new[] { "REPORT:", "finalizedMethods:1", "virtualCallsRemoved:3" },
                 File.ReadAllLines(Path.Combine(diagnostics, "Messages.log")));
         }
 

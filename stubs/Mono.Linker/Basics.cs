@@ -3,59 +3,50 @@
 using System.Collections.Generic;
 using Mono.Cecil;
 
-namespace Mono.Linker
+namespace Mono.Linker;
+
+public enum AssemblyAction { Skip, Copy, Link, Delete, Save, AddBypassNGen, AddBypassNGenUsed }
+
+public enum MessageImportance { High, Normal, Low }
+
+public interface ILogger
 {
-    public enum AssemblyAction { Skip, Copy, Link, Delete, Save, AddBypassNGen, AddBypassNGenUsed }
+    void LogMessage(MessageImportance importance, string message, params object[] values);
+}
 
-    public enum MessageImportance { High, Normal, Low }
+// The stack of what the linker is working on; steps and scopes push and pop on it.
+public class Tracer
+{
+    readonly Stack<object> _stack = new Stack<object>();
 
-    public interface ILogger
+    public Tracer(LinkContext context)
     {
-        void LogMessage(MessageImportance importance, string message, params object[] values);
+        Context = context;
     }
 
-    /// <summary>
-    /// The stack of what the linker is working on; steps and scopes push and pop on it.
-    /// </summary>
-    public class Tracer
+    protected LinkContext Context { get; }
+
+    // With addToStack false the item is only seen, not pushed.
+    public void Push(object o, bool addToStack = true)
     {
-        readonly Stack<object> _stack = new Stack<object>();
-
-        public Tracer(LinkContext context)
-        {
-            Context = context;
-        }
-
-        protected LinkContext Context { get; }
-
-        /// <summary>
-        /// With addToStack false the item is only seen, not pushed.
-        /// </summary>
-        public void Push(object o, bool addToStack = true)
-        {
-            if (addToStack)
-                _stack.Push(o);
-        }
-
-        /// <summary>
-        /// Popping an empty stack does nothing.
-        /// </summary>
-        public void Pop()
-        {
-            if (_stack.Count > 0)
-                _stack.Pop();
-        }
+        if (addToStack)
+            _stack.Push(o);
     }
 
-    public static class MethodDefinitionExtensions
+    // Popping an empty stack does nothing.
+    public void Pop()
     {
-        /// <summary>
-        /// A virtual, parameterless, void `Finalize`.
-        /// </summary>
-        public static bool IsFinalizer(this MethodDefinition method)
-        {
-            return method.Name == "Finalize" && method.IsVirtual && !method.IsStatic && !method.HasParameters
-                && method.ReturnType.MetadataType == MetadataType.Void;
-        }
+        if (_stack.Count > 0)
+            _stack.Pop();
+    }
+}
+
+public static class MethodDefinitionExtensions
+{
+    // A virtual, parameterless, void `Finalize`.
+    public static bool IsFinalizer(this MethodDefinition method)
+    {
+        return method.Name == "Finalize" && method.IsVirtual && !method.IsStatic && !method.HasParameters
+            && method.ReturnType.MetadataType == MetadataType.Void;
     }
 }
