@@ -3,50 +3,51 @@
 using System.Collections.Generic;
 using Mono.Cecil;
 
-namespace Mono.Linker;
-
-public enum AssemblyAction { Skip, Copy, Link, Delete, Save, AddBypassNGen, AddBypassNGenUsed }
-
-public enum MessageImportance { High, Normal, Low }
-
-public interface ILogger
+namespace Mono.Linker
 {
-    void LogMessage(MessageImportance importance, string message, params object[] values);
-}
+    public enum AssemblyAction { Skip, Copy, Link, Delete, Save, AddBypassNGen, AddBypassNGenUsed }
 
-// The stack of what the linker is working on; steps and scopes push and pop on it.
-public class Tracer
-{
-    readonly Stack<object> _stack = new Stack<object>();
+    public enum MessageImportance { High, Normal, Low }
 
-    public Tracer(LinkContext context)
+    public interface ILogger
     {
-        Context = context;
+        void LogMessage(MessageImportance importance, string message, params object[] values);
     }
 
-    protected LinkContext Context { get; }
-
-    // With addToStack false the item is only seen, not pushed.
-    public void Push(object o, bool addToStack = true)
+    // The stack of what the linker is working on; steps and scopes push and pop on it.
+    public class Tracer
     {
-        if (addToStack)
-            _stack.Push(o);
+        readonly Stack<object> _stack = new Stack<object>();
+
+        public Tracer(LinkContext context)
+        {
+            Context = context;
+        }
+
+        protected LinkContext Context { get; }
+
+        // With addToStack false the item is only seen, not pushed.
+        public void Push(object o, bool addToStack = true)
+        {
+            if (addToStack)
+                _stack.Push(o);
+        }
+
+        // Popping an empty stack does nothing.
+        public void Pop()
+        {
+            if (_stack.Count > 0)
+                _stack.Pop();
+        }
     }
 
-    // Popping an empty stack does nothing.
-    public void Pop()
+    public static class MethodDefinitionExtensions
     {
-        if (_stack.Count > 0)
-            _stack.Pop();
-    }
-}
-
-public static class MethodDefinitionExtensions
-{
-    // A virtual, parameterless, void `Finalize`.
-    public static bool IsFinalizer(this MethodDefinition method)
-    {
-        return method.Name == "Finalize" && method.IsVirtual && !method.IsStatic && !method.HasParameters
-            && method.ReturnType.MetadataType == MetadataType.Void;
+        // A virtual, parameterless, void `Finalize`.
+        public static bool IsFinalizer(this MethodDefinition method)
+        {
+            return method.Name == "Finalize" && method.IsVirtual && !method.IsStatic && !method.HasParameters
+                && method.ReturnType.MetadataType == MetadataType.Void;
+        }
     }
 }

@@ -4,62 +4,63 @@ using System;
 using System.IO;
 using Mono.Cecil;
 
-namespace Mono.Linker.Steps;
-
-// Link, Save and the bypass actions are written, Copy is copied from its input file, Delete
-// is deleted from the output directory, Skip is left alone.
-public class OutputStep : BaseStep
+namespace Mono.Linker.Steps
 {
-    protected override void Process()
+    // Link, Save and the bypass actions are written, Copy is copied from its input file, Delete
+    // is deleted from the output directory, Skip is left alone.
+    public class OutputStep : BaseStep
     {
-        if (string.IsNullOrEmpty(Context.OutputDirectory))
-            throw new InvalidOperationException("No output directory is set");
-        Directory.CreateDirectory(Context.OutputDirectory);
-    }
-
-    protected override void ProcessAssembly(AssemblyDefinition assembly)
-    {
-        var directory = Context.OutputDirectory;
-        switch (Context.Annotations.GetAction(assembly))
+        protected override void Process()
         {
-            case AssemblyAction.Link:
-            case AssemblyAction.Save:
-            case AssemblyAction.AddBypassNGen:
-            case AssemblyAction.AddBypassNGenUsed:
-                WriteAssembly(assembly, directory, new WriterParameters());
-                break;
-            case AssemblyAction.Copy:
-                CopyAssembly(assembly, directory);
-                break;
-            case AssemblyAction.Delete:
-                DeleteAssembly(assembly, directory);
-                break;
+            if (string.IsNullOrEmpty(Context.OutputDirectory))
+                throw new InvalidOperationException("No output directory is set");
+            Directory.CreateDirectory(Context.OutputDirectory);
         }
-    }
 
-    protected virtual void WriteAssembly(AssemblyDefinition assembly, string directory, WriterParameters writerParameters)
-    {
-        assembly.Write(GetAssemblyFileName(assembly, directory), writerParameters);
-    }
+        protected override void ProcessAssembly(AssemblyDefinition assembly)
+        {
+            var directory = Context.OutputDirectory;
+            switch (Context.Annotations.GetAction(assembly))
+            {
+                case AssemblyAction.Link:
+                case AssemblyAction.Save:
+                case AssemblyAction.AddBypassNGen:
+                case AssemblyAction.AddBypassNGenUsed:
+                    WriteAssembly(assembly, directory, new WriterParameters());
+                    break;
+                case AssemblyAction.Copy:
+                    CopyAssembly(assembly, directory);
+                    break;
+                case AssemblyAction.Delete:
+                    DeleteAssembly(assembly, directory);
+                    break;
+            }
+        }
 
-    // Copies the input file, unless the target is that same file.
-    protected virtual void CopyAssembly(AssemblyDefinition assembly, string directory)
-    {
-        var source = assembly.MainModule.FileName;
-        var target = GetAssemblyFileName(assembly, directory);
-        if (Path.GetFullPath(source) != Path.GetFullPath(target))
-            File.Copy(source, target, true);
-    }
+        protected virtual void WriteAssembly(AssemblyDefinition assembly, string directory, WriterParameters writerParameters)
+        {
+            assembly.Write(GetAssemblyFileName(assembly, directory), writerParameters);
+        }
 
-    protected virtual void DeleteAssembly(AssemblyDefinition assembly, string directory)
-    {
-        var target = GetAssemblyFileName(assembly, directory);
-        if (File.Exists(target))
-            File.Delete(target);
-    }
+        // Copies the input file, unless the target is that same file.
+        protected virtual void CopyAssembly(AssemblyDefinition assembly, string directory)
+        {
+            var source = assembly.MainModule.FileName;
+            var target = GetAssemblyFileName(assembly, directory);
+            if (Path.GetFullPath(source) != Path.GetFullPath(target))
+                File.Copy(source, target, true);
+        }
 
-    protected virtual string GetAssemblyFileName(AssemblyDefinition assembly, string directory)
-    {
-        return Path.Combine(directory, assembly.Name.Name + (assembly.MainModule.Kind == ModuleKind.Dll ? ".dll" : ".exe"));
+        protected virtual void DeleteAssembly(AssemblyDefinition assembly, string directory)
+        {
+            var target = GetAssemblyFileName(assembly, directory);
+            if (File.Exists(target))
+                File.Delete(target);
+        }
+
+        protected virtual string GetAssemblyFileName(AssemblyDefinition assembly, string directory)
+        {
+            return Path.Combine(directory, assembly.Name.Name + (assembly.MainModule.Kind == ModuleKind.Dll ? ".dll" : ".exe"));
+        }
     }
 }

@@ -3,59 +3,60 @@
 using System.Collections.Generic;
 using Mono.Cecil;
 
-namespace Mono.Linker.Steps;
-
-public interface IStep
+namespace Mono.Linker.Steps
 {
-    void Process(LinkContext context);
-}
-
-public abstract class BaseStep : IStep
-{
-    public LinkContext Context { get; private set; }
-
-    // Process(), then ProcessAssembly for every loaded assembly.
-    public void Process(LinkContext context)
+    public interface IStep
     {
-        Context = context;
-        Process();
-        foreach (var assembly in context.GetAssemblies())
-            ProcessAssembly(assembly);
+        void Process(LinkContext context);
     }
 
-    protected virtual void Process()
+    public abstract class BaseStep : IStep
     {
-    }
+        public LinkContext Context { get; private set; }
 
-    protected virtual void ProcessAssembly(AssemblyDefinition assembly)
-    {
-    }
-}
-
-public class Pipeline
-{
-    readonly List<IStep> _steps = new List<IStep>();
-
-    public void AppendStep(IStep step)
-    {
-        _steps.Add(step);
-    }
-
-    // Loads every assembly that the loaded ones reference, then runs each step with the step
-    // pushed on the tracer.
-    public void Process(LinkContext context)
-    {
-        context.GetAssemblies();
-        foreach (var step in _steps)
+        // Process(), then ProcessAssembly for every loaded assembly.
+        public void Process(LinkContext context)
         {
-            context.Tracer.Push(step);
-            try
+            Context = context;
+            Process();
+            foreach (var assembly in context.GetAssemblies())
+                ProcessAssembly(assembly);
+        }
+
+        protected virtual void Process()
+        {
+        }
+
+        protected virtual void ProcessAssembly(AssemblyDefinition assembly)
+        {
+        }
+    }
+
+    public class Pipeline
+    {
+        readonly List<IStep> _steps = new List<IStep>();
+
+        public void AppendStep(IStep step)
+        {
+            _steps.Add(step);
+        }
+
+        // Loads every assembly that the loaded ones reference, then runs each step with the step
+        // pushed on the tracer.
+        public void Process(LinkContext context)
+        {
+            context.GetAssemblies();
+            foreach (var step in _steps)
             {
-                step.Process(context);
-            }
-            finally
-            {
-                context.Tracer.Pop();
+                context.Tracer.Push(step);
+                try
+                {
+                    step.Process(context);
+                }
+                finally
+                {
+                    context.Tracer.Pop();
+                }
             }
         }
     }
