@@ -3,6 +3,7 @@ using System.Linq;
 using Mono.Cecil;
 using Mono.Linker;
 using UnityEditor;
+using AlreTro.Steps.ILPostProcessing;
 
 namespace AlreTro
 {
@@ -29,21 +30,11 @@ namespace AlreTro
         }
 
         /// <summary>
-        /// A type the engine serializes: it or a base type (as far as they resolve) is
-        /// UnityEngine.Object, or it carries the serializable flag.
+        /// A type the engine serializes: it carries the serializable flag or is a UnityEngine.Object.
         /// </summary>
         public bool IsSerialized(TypeDefinition type)
         {
-            if (type == null)
-                return false;
-            if (type.IsSerializable)
-                return true;
-            for (var depth = 0; type != null && depth < 64; type = type.BaseType?.Resolve(), depth++)
-            {
-                if (type.Namespace == "UnityEngine" && type.Name == "Object")
-                    return true;
-            }
-            return false;
+            return type.IsSerializable || MonoBehaviorUtilities.IsUnityObject((UnityLinkContext)Context, type);
         }
 
         /// <summary>

@@ -48,6 +48,6 @@ namespace AlreTro
 
         protected override AnnotationStore CreateAnnotationStore() => new UnityAnnotationStore(this);
 
-        protected override Tracer CreateTracer() => new UnityTracer(this);
+        protected override Tracer CreateTracer() => new UnityTracer();
     }
 }

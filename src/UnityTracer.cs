@@ -5,12 +5,8 @@ namespace AlreTro
 {
     public class UnityTracer : Tracer
     {
-        public UnityTracer(LinkContext context) : base(context)
-        {
-        }
-
         /// <summary>
-        /// Pushes the item; disposing the result pops it (once).
+        /// Pushes the item; disposing the result pops it.
         /// </summary>
         public IDisposable PushScoped(object o)
         {
@@ -20,7 +16,7 @@ namespace AlreTro
 
         sealed class Scope : IDisposable
         {
-            UnityTracer _tracer;
+            readonly UnityTracer _tracer;
 
             public Scope(UnityTracer tracer)
             {
@@ -29,8 +25,7 @@ namespace AlreTro
 
             public void Dispose()
             {
-                _tracer?.Pop();
-                _tracer = null;
+                _tracer.Pop();
             }
         }
     }

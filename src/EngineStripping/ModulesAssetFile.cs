@@ -12,21 +12,13 @@ namespace AlreTro.EngineStripping
         public ModuleAsset[] Modules { get; set; } = new ModuleAsset[0];
 
         /// <summary>
-        /// Missing lists read as empty ones.
+        /// Lists missing from the file read as empty ones.
         /// </summary>
         public static ModulesAssetFile Load(NPath path)
         {
             if (!path.Exists())
                 throw new FileNotFoundException(string.Format("Missing file : {0}", path));
-            var file = JsonConvert.DeserializeObject<ModulesAssetFile>(path.ReadAllText()) ?? new ModulesAssetFile();
-            if (file.Modules == null)
-                file.Modules = new ModuleAsset[0];
-            foreach (var module in file.Modules)
-            {
-                if (module.Dependencies == null)
-                    module.Dependencies = new string[0];
-            }
-            return file;
+            return JsonConvert.DeserializeObject<ModulesAssetFile>(path.ReadAllText());
         }
     }
 

@@ -206,7 +206,7 @@ namespace Mono.Linker
         {
             Func<GenericParameter, string> map = p => "!" + p.Position;
             var chain = new List<(TypeDefinition, Func<GenericParameter, string>)> { (type, map) };
-            for (var reference = type.BaseType; reference != null && chain.Count < 64;)
+            for (var reference = type.BaseType; reference != null;)
             {
                 var definition = reference.Resolve();
                 if (definition == null)

@@ -19,13 +19,6 @@ namespace Mono.Linker
     {
         readonly Stack<object> _stack = new Stack<object>();
 
-        public Tracer(LinkContext context)
-        {
-            Context = context;
-        }
-
-        protected LinkContext Context { get; }
-
         // With addToStack false the item is only seen, not pushed.
         public void Push(object o, bool addToStack = true)
         {

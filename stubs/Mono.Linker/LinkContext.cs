@@ -16,9 +16,8 @@ namespace Mono.Linker
         readonly Dictionary<string, AssemblyDefinition> _byName = new(StringComparer.OrdinalIgnoreCase);
         readonly List<AssemblyDefinition> _assemblies = new();
         readonly List<string> _inputDirectories = new();
-        readonly HashSet<string> _notFound = new(StringComparer.OrdinalIgnoreCase);
         readonly ContextResolver _resolver;
-        int _notFoundSearchCount, _closureCount;
+        int _closureCount;
 
         public LinkContext()
         {
@@ -35,7 +34,7 @@ namespace Mono.Linker
 
         protected virtual AnnotationStore CreateAnnotationStore() => new AnnotationStore(this);
 
-        protected virtual Tracer CreateTracer() => new Tracer(this);
+        protected virtual Tracer CreateTracer() => new Tracer();
 
         // Loads and registers an input file (an assembly of that name already loaded is returned
         // instead); its folder joins the resolution folders. The caller sets its action.
@@ -44,7 +43,6 @@ namespace Mono.Linker
             var path = Path.GetFullPath(fileName);
             if (!_inputDirectories.Contains(Path.GetDirectoryName(path)))
                 _inputDirectories.Add(Path.GetDirectoryName(path));
-            _notFound.Clear();
             var assembly = Read(path, ReadingMode.Immediate);
             return _byName.TryGetValue(assembly.Name.Name, out var loaded) ? loaded : Register(assembly, path);
         }
@@ -58,11 +56,6 @@ namespace Mono.Linker
                 return null;
             if (_byName.TryGetValue(name.Name, out var loaded))
                 return loaded;
-            if (_notFoundSearchCount != SearchDirectories.Count)
-                _notFound.Clear();
-            _notFoundSearchCount = SearchDirectories.Count;
-            if (_notFound.Contains(name.Name))
-                return null;
             var candidates = SearchDirectories.Concat(_inputDirectories).Append(RuntimeDirectory)
                 .SelectMany(d => new[] { ".dll", ".exe", ".winmd" }.Select(e => Path.Combine(d, name.Name + e)));
             foreach (var path in candidates.Where(File.Exists))
@@ -77,7 +70,6 @@ namespace Mono.Linker
                 {
                 }
             }
-            _notFound.Add(name.Name);
             return null;
         }
 

@@ -516,7 +516,7 @@ namespace Mono.Linker.Steps
 
         static T FindInHierarchy<T>(TypeDefinition type, Func<TypeDefinition, T> find) where T : class
         {
-            for (var depth = 0; type != null && depth < 64; type = type.BaseType?.Resolve(), depth++)
+            for (; type != null; type = type.BaseType?.Resolve())
             {
                 if (find(type) is T found)
                     return found;
@@ -558,7 +558,7 @@ namespace Mono.Linker.Steps
         // override or implement a kept method (marked, or in an assembly that is not linked).
         protected virtual IEnumerable<MethodDefinition> GetRequiredMethodsForInstantiatedType(TypeDefinition type)
         {
-            for (var depth = 0; type != null && depth < 64 && IsProcessed(type.Module.Assembly); type = type.BaseType?.Resolve(), depth++)
+            for (; type != null && IsProcessed(type.Module.Assembly); type = type.BaseType?.Resolve())
             {
                 foreach (var method in type.Methods)
                 {

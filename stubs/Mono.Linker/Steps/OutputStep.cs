@@ -1,6 +1,5 @@
 // Stand-in for the Mono.Linker library, written from this project's calls: the output step writes,
 // copies or deletes each assembly in the output directory according to its action.
-using System;
 using System.IO;
 using Mono.Cecil;
 
@@ -12,8 +11,6 @@ namespace Mono.Linker.Steps
     {
         protected override void Process()
         {
-            if (string.IsNullOrEmpty(Context.OutputDirectory))
-                throw new InvalidOperationException("No output directory is set");
             Directory.CreateDirectory(Context.OutputDirectory);
         }
 
@@ -53,9 +50,7 @@ namespace Mono.Linker.Steps
 
         protected virtual void DeleteAssembly(AssemblyDefinition assembly, string directory)
         {
-            var target = GetAssemblyFileName(assembly, directory);
-            if (File.Exists(target))
-                File.Delete(target);
+            File.Delete(GetAssemblyFileName(assembly, directory));
         }
 
         protected virtual string GetAssemblyFileName(AssemblyDefinition assembly, string directory)
