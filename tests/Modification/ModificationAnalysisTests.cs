@@ -41,6 +41,7 @@ namespace AlreTro.Tests.Modification
         [InlineData("brtrue.s", "ldc.i4.s 5", null, "target")]
         [InlineData("brfalse", "ldc.i4 0", null, "target")]
         [InlineData("brfalse.s", "ldc.i8 7", null, "next")]
+        [InlineData("brtrue.s", "ldc.i8 0", null, "next")]
         [InlineData("brfalse", "ldnull", null, "unknown")]
         [InlineData("brtrue", "ldarg.0", null, "unknown")]
         public void BranchEvaluatorFoldsConstantConditions(string branch, string ld1, string ld2, string expected)

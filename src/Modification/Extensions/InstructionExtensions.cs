@@ -346,10 +346,11 @@ namespace AlreTro.Modification.Extensions
 
         public static bool IsLdcZero(this Instruction instruction)
         {
-            // Short forms carry an sbyte operand and long forms an int, so both boxed types are
-            // checked.
+            // Short forms carry an sbyte operand, long forms an int and ldc.i8 a long, so each
+            // boxed type is checked.
             return instruction.OpCode.Code == Code.Ldc_I4_0 ||
-                (instruction.IsLdcInt32() && instruction.Operand != null && ((instruction.Operand is int intValue && intValue == 0) || (instruction.Operand is sbyte sbyteValue && sbyteValue == 0)));
+                (instruction.IsLdcInt32() && instruction.Operand != null && ((instruction.Operand is int intValue && intValue == 0) || (instruction.Operand is sbyte sbyteValue && sbyteValue == 0))) ||
+                (instruction.OpCode.Code == Code.Ldc_I8 && instruction.Operand is long longValue && longValue == 0);
         }
 
         public static bool IsLdcAny(this Instruction instruction)
