@@ -55,6 +55,20 @@ class Dead { }", exe: true);
         }
 
         [Fact]
+        public void TypeGetTypeWithAConstantNameKeepsThatType()
+        {
+            var exe = Fixture.Compile(_dir, "Shop", @"
+namespace N { public class Kept { } public class Dropped { } }
+class Program { static void Main() { System.Type.GetType(""N.Kept""); } }", exe: true);
+
+            Assert.Equal(0, Link("--include-assembly=" + exe));
+
+            using var linked = AssemblyDefinition.ReadAssembly(Path.Combine(Out, "Shop.exe"));
+            Assert.NotNull(linked.MainModule.GetType("N.Kept"));
+            Assert.Null(linked.MainModule.GetType("N.Dropped"));
+        }
+
+        [Fact]
         public void LibraryInputIsKeptWhole()
         {
             var lib = Fixture.Compile(_dir, "Lib", "public class A { void Private() { } int _field; } class B { }");

@@ -1,7 +1,7 @@
 // Stand-in for the Mono.Linker library, written from this project's calls: the mark step finds
 // what the roots need (types, members, attributes, interface implementations, overrides in
-// instantiated types) and records it in the annotations. Items of Skip and Delete assemblies are
-// recorded as marked, never walked.
+// instantiated types, types named by a constant to Type.GetType) and records it in the
+// annotations. Items of Skip and Delete assemblies are recorded as marked, never walked.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -568,13 +568,27 @@ namespace Mono.Linker.Steps
             }
         }
 
+        // A call to System.Type.GetType whose name is a string constant loaded just before it
+        // (`Namespace.Name`, `+Nested`, optionally `, AssemblyName`): the type, when loaded, is marked.
+        protected virtual bool ProcessReflectionDependency(MethodBody body, Instruction instruction)
+        {
+            if (instruction.Operand is not MethodReference { Name: "GetType", DeclaringType.FullName: "System.Type" } || instruction.Previous?.OpCode.Code != Code.Ldstr)
+                return false;
+            var parts = ((string) instruction.Previous.Operand).Split(',');
+            var name = parts[0].Trim().Replace('+', '/');
+            var assemblyName = parts.Length > 1 ? parts[1].Trim() : null;
+            var type = name.Length == 0 ? null : _context.GetAssemblies()
+                .Where(a => assemblyName == null || a.Name.Name == assemblyName)
+                .SelectMany(a => a.Modules).Select(m => m.GetType(name)).FirstOrDefault(t => t != null);
+            return MarkType(type) != null;
+        }
+
         protected virtual bool ShouldParseMethodBody(MethodDefinition method) => method.HasBody;
         protected virtual bool AlwaysMarkTypeAsInstantiated(TypeDefinition td) => td.IsValueType;
         protected virtual void MarkTypeConverterLikeDependency(CustomAttribute attribute, Func<MethodDefinition, bool> predicate) { }
         protected virtual bool ProcessLinkerSpecialAttribute(CustomAttribute ca, ICustomAttributeProvider provider) => false;
         protected virtual bool ShouldMarkCustomAttribute(CustomAttribute ca, ICustomAttributeProvider provider) => true;
         protected virtual bool ShouldMarkTopLevelCustomAttribute(AttributeProviderPair ala, MethodDefinition resolvedConstructor) => true;
-        protected virtual bool ProcessReflectionDependency(MethodBody body, Instruction instruction) => false;
         protected virtual void DoAdditionalProcessing() { }
         protected virtual void DoAdditionalTypeProcessing(TypeDefinition type) { }
         protected virtual void DoAdditionalMethodProcessing(MethodDefinition method) { }
