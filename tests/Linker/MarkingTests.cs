@@ -112,6 +112,29 @@ public static class Root
             Assert.Equal(keep ? "PreserveAttribute,UnityEngineModuleAssembly" : "UnityEngineModuleAssembly", Kept(asm));
         }
 
+        [Fact]
+        public void PreservedCodeAndRunOnLoadMethodsAreKept()
+        {
+            var engine = Fixture.Compile(_dir, "UnityEngine", EngineSource);
+            var exe = Fixture.Compile(_dir, "Game", @"
+using UnityEngine.Scripting;
+[Preserve] class PreservedType { }
+class Used { [Preserve] void NotCalled() { } void Uncalled() { } }
+class Program
+{
+    static void Main() { new Used(); }
+    [UnityEngine.RuntimeInitializeOnLoadMethod] static void Boot() { }
+}", true, engine);
+            var output = Path.Combine(_dir, "out");
+
+            Assert.Equal(0, Program.Main(new[] { "--include-assembly=" + exe, "--out=" + output, "--silent" }));
+
+            using var linked = AssemblyDefinition.ReadAssembly(Path.Combine(output, "Game.exe"));
+            Assert.NotNull(linked.MainModule.GetType("PreservedType"));
+            Assert.Equal(new[] { ".ctor", "NotCalled" }, linked.MainModule.GetType("Used").Methods.Select(m => m.Name).OrderBy(n => n));
+            Assert.Contains(linked.MainModule.GetType("Program").Methods, m => m.Name == "Boot");
+        }
+
         const string ControlsSource = @"
 using System;
 namespace Controls

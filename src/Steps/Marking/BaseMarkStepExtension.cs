@@ -1,5 +1,9 @@
+using System;
+using System.Linq;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Mono.Linker;
+using Unity.Cecil.Awesome;
 
 namespace AlreTro.Steps.Marking
 {
@@ -89,6 +93,38 @@ namespace AlreTro.Steps.Marking
 
             foreach (var evt in type.Events)
                 _callbacks.MarkEvent(evt);
+        }
+
+        /// <summary>
+        /// In a linked assembly (the others are either kept whole or not processed), keeps every
+        /// type and member that <paramref name="keep"/> picks; a kept property keeps its accessors.
+        /// </summary>
+        protected void MarkLinkedTypesAndMembersWhere(AssemblyDefinition assembly, Func<ICustomAttributeProvider, bool> keep)
+        {
+            if (Annotations.GetAction(assembly) != AssemblyAction.Link)
+                return;
+
+            foreach (var type in assembly.Modules.SelectMany(module => module.AllDefinedTypes()))
+            {
+                if (keep(type))
+                    MarkType(type);
+
+                foreach (var method in type.Methods.Where(item => keep(item)))
+                    MarkMethod(method);
+
+                foreach (var field in type.Fields.Where(item => keep(item)))
+                    MarkField(field);
+
+                foreach (var property in type.Properties.Where(item => keep(item)))
+                {
+                    MarkProperty(property);
+                    MarkMethodIfNotNull(property.GetMethod);
+                    MarkMethodIfNotNull(property.SetMethod);
+                }
+
+                foreach (var evt in type.Events.Where(item => keep(item)))
+                    MarkEvent(evt);
+            }
         }
 
         public virtual void Initialize()

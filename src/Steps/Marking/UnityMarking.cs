@@ -6,13 +6,24 @@ using AlreTro.StrippingControls;
 namespace AlreTro.Steps.Marking
 {
     /// <summary>
-    /// Keeps what the engine needs at runtime: object types that the engine creates itself, and
-    /// serialized types and fields.
+    /// Keeps what the engine needs at runtime: object types that the engine creates itself,
+    /// serialized types and fields, preserved code and the methods run on load.
     /// </summary>
     public class UnityMarking : BaseMarkStepExtension
     {
         public UnityMarking(IMarkStepCallbacks callbacks) : base(callbacks)
         {
+        }
+
+        public override void InitializeAssembly(AssemblyDefinition assembly)
+        {
+            MarkLinkedTypesAndMembersWhere(assembly, IsPreservedOrRunOnLoad);
+        }
+
+        static bool IsPreservedOrRunOnLoad(ICustomAttributeProvider provider)
+        {
+            return provider.CustomAttributes.Any(ca => AttributeHelpers.IsPreserveAttribute(ca.AttributeType) ||
+                (provider is MethodDefinition && AttributeHelpers.IsRuntimeInitializeOnLoadMethodAttribute(ca.AttributeType)));
         }
 
         public override bool ShouldMarkCustomAttribute(CustomAttribute ca, ICustomAttributeProvider provider, out bool value)
