@@ -9,8 +9,9 @@ using static AlreTro.AssemblyUtils;
 namespace AlreTro
 {
     /// <summary>
-    /// Turns virtual calls with a single possible implementation into direct references and marks
-    /// methods with no overrides as final. Only assemblies annotated as Link are changed.
+    /// Turns virtual calls whose single possible implementation the caller can call directly into
+    /// direct references and marks methods with no overrides as final. Only assemblies annotated
+    /// as Link are changed.
     /// </summary>
     class DevirtualizeStep : IStep
     {
@@ -53,7 +54,7 @@ namespace AlreTro
                     if (methodDefinition == null)
                     {
                         _context.LogMessage("Unable to resolve: " + methodReference);
-                        break;
+                        continue;
                     }
 
                     if (!InvokingThisMethodCausesDynamicDispatch(methodDefinition))
@@ -64,6 +65,9 @@ namespace AlreTro
                         continue;
 
                     var implementation = implementations.Single();
+                    if (methodDefinition != implementation && !CanBeCalledDirectlyFrom(method, implementation))
+                        continue;
+
                     // The counter goes up even when the operand already pointed at the
                     // implementation. Only the operand changes; the opcode stays callvirt.
                     if (methodDefinition != implementation)
@@ -71,6 +75,25 @@ namespace AlreTro
                     _virtualCallsRemoved++;
                 }
             }
+        }
+
+        /// <summary>
+        /// A generic implementation would lose the call's type arguments, a value type's method
+        /// would be handed the box, and the caller must be allowed to reach the target.
+        /// </summary>
+        static bool CanBeCalledDirectlyFrom(MethodDefinition caller, MethodDefinition implementation)
+        {
+            var type = implementation.DeclaringType;
+            return !implementation.HasGenericParameters && !type.HasGenericParameters && !type.IsValueType &&
+                implementation.IsPublic && IsReachableFrom(caller, type);
+        }
+
+        /// <summary>
+        /// A public type, a type of the caller's module, or a public type nested in a reachable one.
+        /// </summary>
+        static bool IsReachableFrom(MethodDefinition caller, TypeDefinition type)
+        {
+            return type.IsNested ? type.IsNestedPublic && IsReachableFrom(caller, type.DeclaringType) : type.IsPublic || type.Module == caller.Module;
         }
 
         static bool InvokingThisMethodCausesDynamicDispatch(MethodDefinition methodDefinition)

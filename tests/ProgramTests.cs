@@ -125,6 +125,43 @@ class Program
         }
 
         [Fact]
+        public void DevirtualizeLeavesCallsThatCannotStandAsDirectTargetsAndGoesOnAfterAnUnresolvedOne()
+        {
+            var oldLibrary = Fixture.Compile(Fixture.NewDirectory(), "Old", "public class Gone { public virtual void M() { } }");
+            var exe = Fixture.Compile(_dir, "Odd", @"
+interface IBox<T> { T Get(); }
+class Box<T> : IBox<T> { public T Get() { return default(T); } }
+interface IPoint { int X(); }
+struct Pt : IPoint { public int X() { return 9; } }
+interface ISecret { string Tell(); }
+class Vault : ISecret { string ISecret.Tell() { return null; } }
+interface IShape { int Area(); }
+class Square : IShape { public int Area() { return 4; } }
+class Program
+{
+    static void Main()
+    {
+        new Gone().M();
+        ((IBox<int>)new Box<int>()).Get();
+        ((IPoint)new Pt()).X();
+        ((ISecret)new Vault()).Tell();
+        ((IShape)new Square()).Area();
+    }
+}", exe: true, oldLibrary);
+            Fixture.Compile(_dir, "Old", "public class Gone { }");
+            var diagnostics = Path.Combine(_dir, "diagnostics");
+
+            Assert.Equal(0, Link("--include-assembly=" + exe, "--devirtualize", "--diagnostics-output-directory=" + diagnostics));
+
+            using var linked = AssemblyDefinition.ReadAssembly(Path.Combine(Out, "Odd.exe"));
+            var calls = linked.MainModule.GetType("Program").Methods.Single(m => m.Name == "Main").Body.Instructions
+                .Where(i => i.OpCode == OpCodes.Callvirt).Select(i => ((MethodReference)i.Operand).FullName);
+            Assert.Equal(new[] { "System.Void Gone::M()", "T IBox`1<System.Int32>::Get()", "System.Int32 IPoint::X()",
+                "System.String ISecret::Tell()", "System.Int32 Square::Area()" }, calls);
+            Assert.Equal("virtualCallsRemoved:1", File.ReadAllLines(Path.Combine(diagnostics, "Messages.log")).Last());
+        }
+
+        [Fact]
         public void EngineModuleStrippingKeepsRequiredByNativeMembers()
         {
             var module = Fixture.Compile(_dir, "UnityEngine.CoreModule", @"
