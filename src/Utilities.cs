@@ -52,11 +52,6 @@ namespace AlreTro
 			return false;
 		}
 
-		public static IEnumerable<T> WithRequiredByNative<T>(this IEnumerable<T> collection) where T : ICustomAttributeProvider
-		{
-			return collection.Where(item => HasRequiredByNative(item));
-		}
-
 		public static bool HasUsedByNative(ICustomAttributeProvider provider)
 		{
 			return provider.CustomAttributes.Any(attr => IsUsedByNativeAttribute(attr.AttributeType));
