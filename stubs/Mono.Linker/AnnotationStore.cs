@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Mono.Cecil;
+using Mono.Cecil.Rocks;
 
 namespace Mono.Linker
 {
@@ -84,7 +85,7 @@ namespace Mono.Linker
                 _skipIndexed = true;
                 foreach (var assembly in Context.GetAssemblies().Where(a => GetAction(a) == AssemblyAction.Skip))
                     foreach (var module in assembly.Modules)
-                        foreach (var type in AllTypes(module.Types))
+                        foreach (var type in module.GetAllTypes())
                             IndexType(type);
             }
             return _overrides.TryGetValue(method, out var list) ? list.Where(o => o.Override.DeclaringType != null).ToList() : null;
@@ -123,21 +124,11 @@ namespace Mono.Linker
             _loadedTypes = new List<TypeDefinition>();
             foreach (var assembly in assemblies.Where(a => GetAction(a) != AssemblyAction.Skip))
                 foreach (var module in assembly.Modules)
-                    _loadedTypes.AddRange(AllTypes(module.Types));
+                    _loadedTypes.AddRange(module.GetAllTypes());
             _overrides = new Dictionary<MethodDefinition, List<OverrideInformation>>();
             _bases = new Dictionary<MethodDefinition, List<MethodDefinition>>();
             foreach (var type in _loadedTypes)
                 IndexType(type);
-        }
-
-        static IEnumerable<TypeDefinition> AllTypes(IEnumerable<TypeDefinition> types)
-        {
-            foreach (var type in types)
-            {
-                yield return type;
-                foreach (var nested in AllTypes(type.NestedTypes))
-                    yield return nested;
-            }
         }
 
         void IndexType(TypeDefinition type)

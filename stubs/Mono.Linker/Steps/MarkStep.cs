@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Mono.Cecil.Rocks;
 
 namespace Mono.Linker.Steps
 {
@@ -73,7 +74,7 @@ namespace Mono.Linker.Steps
             {
                 if (link)
                     MarkType(module.Types.FirstOrDefault(t => t.Name == "<Module>"));
-                foreach (var type in AllTypes(module))
+                foreach (var type in module.GetAllTypes())
                 {
                     if (link)
                         MarkRoots(type);
@@ -166,18 +167,6 @@ namespace Mono.Linker.Steps
         bool Survives(object item, AssemblyDefinition assembly) => Store.IsMarked(item) || Store.GetAction(assembly) != AssemblyAction.Link;
 
         bool Survives(MethodDefinition method) => Survives(method, method.DeclaringType.Module.Assembly);
-
-        static IEnumerable<TypeDefinition> AllTypes(ModuleDefinition module)
-        {
-            var stack = new Stack<TypeDefinition>(module.Types.Reverse());
-            while (stack.Count > 0)
-            {
-                var type = stack.Pop();
-                yield return type;
-                foreach (var nested in type.NestedTypes.Reverse())
-                    stack.Push(nested);
-            }
-        }
 
         public static AssemblyDefinition GetAssemblyFromCustomAttributeProvider(ICustomAttributeProvider provider) => provider switch
         {
