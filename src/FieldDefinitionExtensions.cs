@@ -9,7 +9,7 @@ namespace AlreTro
         /// The internal case requires the same module, not just the same assembly. The visibility
         /// of the declaring type itself is not considered.
         /// </summary>
-        public static bool IsVisibileTo(this FieldDefinition field, MethodDefinition caller)
+        public static bool IsVisibleTo(this FieldDefinition field, MethodDefinition caller)
         {
             if (field.IsPublic)
                 return true;

@@ -165,9 +165,9 @@ namespace AlreTro
 				throw new StrippingResolutionException(fieldType, context);
 			}
 
-			foreach (var st in AllFieldsOf(context, typeDefinition, processed))
+			foreach (var field in AllFieldsOf(context, typeDefinition, processed))
 			{
-				yield return st;
+				yield return field;
 			}
 		}
 
@@ -211,9 +211,9 @@ namespace AlreTro
 					if (baseTypeDefinition == null)
 						throw new StrippingResolutionException(typeDefinition.BaseType, context);
 
-					foreach (var hierarchent in HierarchyChainFor(context, baseTypeDefinition))
+					foreach (var ancestor in HierarchyChainFor(context, baseTypeDefinition))
 					{
-						yield return hierarchent;
+						yield return ancestor;
 					}
 				}
 

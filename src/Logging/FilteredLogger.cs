@@ -6,23 +6,23 @@ namespace AlreTro.Logging
 {
     public class FilteredLogger : BaseLogger
     {
-        private readonly HashSet<MessageImportance> _importantanceLevelsToInclude;
+        private readonly HashSet<MessageImportance> _importanceLevelsToInclude;
 
-        public FilteredLogger(MessageImportance importantanceLevelToInclude)
-            : this(new[] { importantanceLevelToInclude })
+        public FilteredLogger(MessageImportance importanceLevelToInclude)
+            : this(new[] { importanceLevelToInclude })
         {
         }
 
-        public FilteredLogger(IEnumerable<MessageImportance> importantanceLevelsToInclude)
+        public FilteredLogger(IEnumerable<MessageImportance> importanceLevelsToInclude)
         {
             // Several importance levels may be allowed; duplicates collapse, and an empty set
             // filters out every message.
-            _importantanceLevelsToInclude = new HashSet<MessageImportance>(importantanceLevelsToInclude);
+            _importanceLevelsToInclude = new HashSet<MessageImportance>(importanceLevelsToInclude);
         }
 
         public override void LogMessage(MessageImportance importance, string message, params object[] values)
         {
-            if (!_importantanceLevelsToInclude.Contains(importance))
+            if (!_importanceLevelsToInclude.Contains(importance))
                 return;
             WriteToStdout(message, values);
         }

@@ -312,18 +312,18 @@ namespace AlreTro.Steps
         /// An extension answer takes priority; otherwise an attribute whose type lives in an
         /// unmarked module is never kept at top level.
         /// </summary>
-        protected override bool ShouldMarkTopLevelCustomAttribute(MarkStep.AttributeProviderPair ala, MethodDefinition resolvedConstructor)
+        protected override bool ShouldMarkTopLevelCustomAttribute(MarkStep.AttributeProviderPair attributeProviderPair, MethodDefinition resolvedConstructor)
         {
             foreach (var extension in _extensions)
             {
-                if (extension.ShouldMarkTopLevelCustomAttribute(ala.Attribute, ala.Provider, resolvedConstructor, out var result))
+                if (extension.ShouldMarkTopLevelCustomAttribute(attributeProviderPair.Attribute, attributeProviderPair.Provider, resolvedConstructor, out var result))
                     return result;
             }
 
-            if (!Annotations.IsMarked(ala.Attribute.AttributeType.Module))
+            if (!Annotations.IsMarked(attributeProviderPair.Attribute.AttributeType.Module))
                 return false;
 
-            return base.ShouldMarkTopLevelCustomAttribute(ala, resolvedConstructor);
+            return base.ShouldMarkTopLevelCustomAttribute(attributeProviderPair, resolvedConstructor);
         }
 
         protected override bool ProcessReflectionDependency(MethodBody body, Instruction instruction)

@@ -211,7 +211,7 @@ public class Other { void Read() { } }").GetType("Owner");
 
             var read = (external.GetType(caller) ?? owner.Module.GetType(caller)).Methods.Single(m => m.Name == "Read");
 
-            Assert.Equal(visible, owner.Fields.Single(f => f.Name == field).IsVisibileTo(read));
+            Assert.Equal(visible, owner.Fields.Single(f => f.Name == field).IsVisibleTo(read));
         }
 
         [Fact]

@@ -14,26 +14,26 @@ namespace AlreTro.Modification.Actions
     {
         public static IModificationAction Create(InstructionRange range, OpCode replacementOpCode, object replacementOperand = null)
         {
-            return new ReduceRange1(range, new ReplacementInstruction(replacementOpCode, replacementOperand));
+            return new ReduceRangeToReplacement(range, new ReplacementInstruction(replacementOpCode, replacementOperand));
         }
 
         public static IModificationAction Create(InstructionRange range, ReplacementInstruction replacement)
         {
-            return new ReduceRange1(range, replacement);
+            return new ReduceRangeToReplacement(range, replacement);
         }
 
         public static IModificationAction Create(InstructionRange range, Instruction replacement)
         {
-            return new ReduceRange2(range, replacement);
+            return new ReduceRangeToInstruction(range, replacement);
         }
 
 
-        class ReduceRange1 : IModificationAction
+        class ReduceRangeToReplacement : IModificationAction
         {
             readonly InstructionRange _range;
             readonly ReplacementInstruction _replacement;
 
-            public ReduceRange1(InstructionRange range, ReplacementInstruction replacement)
+            public ReduceRangeToReplacement(InstructionRange range, ReplacementInstruction replacement)
             {
                 _range = range;
                 _replacement = replacement;
@@ -78,12 +78,12 @@ namespace AlreTro.Modification.Actions
             }
         }
 
-        class ReduceRange2 : IModificationAction
+        class ReduceRangeToInstruction : IModificationAction
         {
             readonly InstructionRange _range;
             readonly Instruction _replacement;
 
-            public ReduceRange2(InstructionRange range, Instruction replacement)
+            public ReduceRangeToInstruction(InstructionRange range, Instruction replacement)
             {
                 _range = range;
                 _replacement = replacement;
@@ -94,8 +94,8 @@ namespace AlreTro.Modification.Actions
             }
 
             /// <summary>
-            /// Leaves out the exception-handler argument, unlike ReduceRange1, so no handler
-            /// removals are recorded.
+            /// Leaves out the exception-handler argument, unlike ReduceRangeToReplacement, so no
+            /// handler removals are recorded.
             /// </summary>
             public BaseAppliedAction CaptureAction()
             {

@@ -78,7 +78,7 @@ namespace AlreTro.Steps.Marking
             // Serialized types require a default constructor
             MarkDefaultConstructor(type);
 
-            foreach (var field in type.Fields.Where(IsFieldSerialized2))
+            foreach (var field in type.Fields.Where(IsFieldSerialized))
             {
                 // Serialized fields require marking.
                 MarkField(field);
@@ -89,7 +89,7 @@ namespace AlreTro.Steps.Marking
         /// Static fields are never serialized. An instance field is serialized if it is public or
         /// carries a serialization attribute, whatever its access level.
         /// </summary>
-        static bool IsFieldSerialized2(FieldDefinition field)
+        static bool IsFieldSerialized(FieldDefinition field)
         {
             if (field.IsStatic)
                 return false;

@@ -577,7 +577,7 @@ namespace Mono.Linker.Steps
         protected virtual void MarkTypeConverterLikeDependency(CustomAttribute attribute, Func<MethodDefinition, bool> predicate) { }
         protected virtual bool ProcessLinkerSpecialAttribute(CustomAttribute ca, ICustomAttributeProvider provider) => false;
         protected virtual bool ShouldMarkCustomAttribute(CustomAttribute ca, ICustomAttributeProvider provider) => true;
-        protected virtual bool ShouldMarkTopLevelCustomAttribute(AttributeProviderPair ala, MethodDefinition resolvedConstructor) => true;
+        protected virtual bool ShouldMarkTopLevelCustomAttribute(AttributeProviderPair attributeProviderPair, MethodDefinition resolvedConstructor) => true;
         protected virtual void DoAdditionalProcessing() { }
         protected virtual void DoAdditionalTypeProcessing(TypeDefinition type) { }
         protected virtual void DoAdditionalMethodProcessing(MethodDefinition method) { }
