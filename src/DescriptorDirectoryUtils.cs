@@ -64,17 +64,16 @@ namespace AlreTro
 
             var baseDirectory = BaseDirectoryFor(rules);
 
-            // Directories come most specific first: mono, then "45" (same value as
-            // Net45DirectoryName), then the base directory. The base directory is always yielded,
-            // even if it does not exist.
+            // Directories come most specific first: mono, then "45", then the base directory. The
+            // base directory is always yielded, even if it does not exist.
             if (runtime == DotnetRuntime.Mono && baseDirectory.Combine(MonoDirectoryName).DirectoryExists())
             {
                 yield return baseDirectory.Combine(MonoDirectoryName);
             }
 
-            if (baseDirectory.Combine("45").DirectoryExists())
+            if (baseDirectory.Combine(Net45DirectoryName).DirectoryExists())
             {
-                yield return baseDirectory.Combine("45");
+                yield return baseDirectory.Combine(Net45DirectoryName);
             }
 
             yield return baseDirectory;

@@ -151,12 +151,8 @@ namespace AlreTro.Modification.Branching
 			{
 				if(NextPath != null)
 					yield return NextPath;
-				var targetPaths = TargetPaths;
-				for (var i = 0; i < targetPaths.Length; ++i)
-				{
-					var path = targetPaths[i];
+				foreach (var path in TargetPaths)
 					yield return path;
-				}
 			}
 		}
 	}

@@ -785,8 +785,7 @@ namespace AlreTro.Modification.Extensions
         /// <returns></returns>
         public static int GetLoadOrStoreIndex(this Instruction ins, MethodBody body)
         {
-            Code c = ins.OpCode.Code;
-            switch (c)
+            switch (ins.OpCode.Code)
             {
                 case Code.Ldloc_0:
                     return 0;

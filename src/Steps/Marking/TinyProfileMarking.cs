@@ -136,7 +136,7 @@ namespace AlreTro.Steps.Marking
             {
                 var stringType = body.Method.Module.TypeSystem.String.Resolve();
                 MarkType(stringType);
-                MarkRequirementsForInstantiatedTypes(stringType.Resolve());
+                MarkRequirementsForInstantiatedTypes(stringType);
                 _foundLdstr = true;
             }
         }
