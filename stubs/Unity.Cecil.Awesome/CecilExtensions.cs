@@ -35,10 +35,10 @@ namespace Unity.Cecil.Awesome.Comparers
             if (a == null || b == null)
                 return false;
 
-            if (a is GenericInstanceType genericA || b is GenericInstanceType)
+            var genericA = a as GenericInstanceType;
+            var genericB = b as GenericInstanceType;
+            if (genericA != null || genericB != null)
             {
-                genericA = a as GenericInstanceType;
-                var genericB = b as GenericInstanceType;
                 if (genericA == null || genericB == null || genericA.GenericArguments.Count != genericB.GenericArguments.Count)
                     return false;
                 if (!AreEqual(genericA.ElementType, genericB.ElementType))
