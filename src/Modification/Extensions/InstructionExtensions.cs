@@ -823,12 +823,12 @@ namespace AlreTro.Modification.Extensions
                 case Code.Ldarg:
                 case Code.Starg_S:
                 case Code.Starg:
-                    var idx = ((ParameterDefinition)ins.Operand).Index;
-                    return body.Method.HasThis ? idx + 1 : idx;
+                    var parameterIndex = ((ParameterDefinition)ins.Operand).Index;
+                    return body.Method.HasThis ? parameterIndex + 1 : parameterIndex;
                 case Code.Ldarga_S:
                 case Code.Ldarga:
-                    var idx2 = ((ParameterDefinition)ins.Operand).Index;
-                    return body.Method.HasThis ? idx2 + 1 : idx2;
+                    var addressedParameterIndex = ((ParameterDefinition)ins.Operand).Index;
+                    return body.Method.HasThis ? addressedParameterIndex + 1 : addressedParameterIndex;
             }
 
             throw new ArgumentException($"Instruction `{ins}` does not have a load or store index");
